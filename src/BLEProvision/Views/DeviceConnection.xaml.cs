@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using BLEProvision.ViewModels;
 using Plugin.BLE.Abstractions.EventArgs;
 using Plugin.BLE.Abstractions.Exceptions;
-using Plugin.BLE.Abstractions.Extensions;
 using Plugin.BLE.Abstractions.Exceptions;
 using Plugin.BLE.Abstractions.Exceptions;
 

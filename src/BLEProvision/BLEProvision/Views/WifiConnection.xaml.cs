@@ -1,4 +1,3 @@
-using BLEProvision.Tools;
 using BLEProvision.ViewModels;
 using MvvmHelpers;
 using Xamarin.Forms;

@@ -1,0 +1,8 @@
+using System;
+
+namespace BLEProvision.Models
+{
+    public class BleScanArgs : EventArgs
+    {
+    }
+}
