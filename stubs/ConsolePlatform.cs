@@ -114,7 +114,7 @@ namespace Xamarin.Forms
                         return "";
                     }
                     var button = Views().OfType<Button>().FirstOrDefault(b => b.Text == argument && b.IsEnabled);
-                    var command = button?.Command ?? page.ToolbarItems.FirstOrDefault(t => (t.Text ?? t.Name) == argument)?.Command;
+                    var command = button?.Command ?? page.ToolbarItems.FirstOrDefault(t => t.Name == argument)?.Command;
                     if (command == null)
                     {
                         return "No button \"" + argument + "\" here.\n";
@@ -182,7 +182,7 @@ namespace Xamarin.Forms
             var screen = new StringBuilder("\n==================== " + (page.HasNavigationBar ? page.Title : "") + "\n");
             if (page.HasNavigationBar && page.ToolbarItems.Count > 0)
             {
-                screen.AppendLine("toolbar: " + string.Join(" ", page.ToolbarItems.Select(t => "[" + (t.Text ?? t.Name) + "]")));
+                screen.AppendLine("toolbar: " + string.Join(" ", page.ToolbarItems.Select(t => "[" + t.Name + "]")));
             }
             var counts = new Dictionary<Type, int>();
             foreach (var view in Views())

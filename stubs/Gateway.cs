@@ -26,7 +26,7 @@ namespace IG60
         public static readonly Guid ProvisioningService = new Guid("b8d00000-6329-ef96-8a4d-55b376d8b25a");
         public static readonly Guid RX = new Guid("b8d00002-6329-ef96-8a4d-55b376d8b25a");
         public static readonly Guid TX = new Guid("b8d00003-6329-ef96-8a4d-55b376d8b25a");
-        public static int Pause = 700;
+        private const int Pause = 700;
 
         private readonly Characteristic _rx;
         private readonly Characteristic _tx;

@@ -31,6 +31,8 @@ namespace Plugin.BLE
 
     public class Adapter : IAdapter
     {
+        private const int ScanTimeout = 10000;
+
         private CancellationTokenSource _scan = new CancellationTokenSource();
 
         public event EventHandler<DeviceEventArgs> DeviceDiscovered;
@@ -39,14 +41,11 @@ namespace Plugin.BLE
         public event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
 
         public List<Gateway> DevicesInRange { get; } = new List<Gateway>();
-        public int ScanTimeout { get; set; } = 10000;
-        public bool IsScanning { get; private set; }
 
         public async Task StartScanningForDevicesAsync(Guid[] serviceUuids = null, Func<IDevice, bool> deviceFilter = null, bool allowDuplicatesKey = false, CancellationToken cancellationToken = default(CancellationToken))
         {
             _scan.Cancel();
             var scan = _scan = new CancellationTokenSource();
-            IsScanning = true;
             try
             {
                 foreach (var device in DevicesInRange.Where(d => serviceUuids == null || serviceUuids.Any(d.Advertises)).ToList())
@@ -55,7 +54,6 @@ namespace Plugin.BLE
                     Raise(() => DeviceDiscovered?.Invoke(this, new DeviceEventArgs { Device = device }));
                 }
                 await Task.Delay(ScanTimeout, scan.Token);
-                IsScanning = false;
                 Raise(() => ScanTimeoutElapsed?.Invoke(this, System.EventArgs.Empty));
             }
             catch (TaskCanceledException)
@@ -66,7 +64,6 @@ namespace Plugin.BLE
         public Task StopScanningForDevicesAsync()
         {
             _scan.Cancel();
-            IsScanning = false;
             return Task.CompletedTask;
         }
 
@@ -107,12 +104,7 @@ namespace Plugin.BLE.Abstractions
 {
     public enum BluetoothState
     {
-        Unknown,
-        Unavailable,
-        Unauthorized,
-        TurningOn,
         On,
-        TurningOff,
         Off
     }
 
@@ -120,15 +112,13 @@ namespace Plugin.BLE.Abstractions
     {
         Disconnected,
         Connecting,
-        Connected,
-        Limited
+        Connected
     }
 
     public enum CharacteristicWriteType
     {
         Default,
-        WithResponse,
-        WithoutResponse
+        WithResponse
     }
 
     public struct ConnectParameters
@@ -152,9 +142,6 @@ namespace Plugin.BLE.Abstractions.Contracts
         event EventHandler<DeviceEventArgs> DeviceConnected;
         event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
 
-        int ScanTimeout { get; set; }
-        bool IsScanning { get; }
-
         Task StartScanningForDevicesAsync(Guid[] serviceUuids = null, Func<IDevice, bool> deviceFilter = null, bool allowDuplicatesKey = false, CancellationToken cancellationToken = default(CancellationToken));
         Task StopScanningForDevicesAsync();
         Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters = default(ConnectParameters), CancellationToken cancellationToken = default(CancellationToken));
@@ -172,8 +159,6 @@ namespace Plugin.BLE.Abstractions.Contracts
 
     public interface IService
     {
-        Guid Id { get; }
-
         Task<ICharacteristic> GetCharacteristicAsync(Guid id);
     }
 
@@ -181,7 +166,6 @@ namespace Plugin.BLE.Abstractions.Contracts
     {
         event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
 
-        Guid Id { get; }
         byte[] Value { get; }
         string StringValue { get; }
         CharacteristicWriteType WriteType { get; set; }
@@ -221,11 +205,6 @@ namespace Plugin.BLE.Abstractions.Exceptions
     {
         public DeviceConnectionException(Guid deviceId, string deviceName, string message) : base(message)
         {
-            DeviceId = deviceId;
-            DeviceName = deviceName;
         }
-
-        public Guid DeviceId { get; }
-        public string DeviceName { get; }
     }
 }

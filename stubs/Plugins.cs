@@ -1,7 +1,6 @@
 // Stand-ins for Plugin.Permissions and LeoJHarris.FilePicker, which no registry serves here, on a phone
 // that is not here: the permission answer and the picked file are what the host sets.
 using System.Collections.Generic;
-using System.IO;
 using System.Threading.Tasks;
 using Plugin.Permissions.Abstractions;
 
@@ -9,16 +8,13 @@ namespace Plugin.Permissions.Abstractions
 {
     public enum Permission
     {
-        Unknown,
         Location
     }
 
     public enum PermissionStatus
     {
         Denied,
-        Disabled,
         Granted,
-        Restricted,
         Unknown
     }
 }
@@ -69,13 +65,12 @@ namespace LeoJHarris.FilePicker
 
         public Task<FileData> PickFileAsync()
         {
-            return Task.FromResult(FilePath == null ? null : new FileData { FilePath = FilePath, FileName = Path.GetFileName(FilePath) });
+            return Task.FromResult(FilePath == null ? null : new FileData { FilePath = FilePath });
         }
     }
 
     public class FileData
     {
-        public string FileName { get; set; }
         public string FilePath { get; set; }
     }
 }

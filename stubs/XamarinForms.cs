@@ -116,7 +116,6 @@ namespace Xamarin.Forms
     public class ToolbarItem : BindableObject
     {
         public string Name { get; set; }
-        public string Text { get; set; }
         public ICommand Command { get { return (ICommand)GetValue(nameof(Command)); } set { SetValue(nameof(Command), value); } }
     }
 
