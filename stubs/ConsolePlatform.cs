@@ -19,10 +19,7 @@ namespace Xamarin.Forms
         public static void Run(Func<Application> createApp, TextReader input, TextWriter output)
         {
             MessagingCenter.Reset();
-            lock (Page.OpenAlerts)
-            {
-                Page.OpenAlerts.Clear();
-            }
+            Page.OpenAlerts.Clear();
             var ui = new UiThread(output);
             Device.MainThread = ui;
             try

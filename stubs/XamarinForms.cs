@@ -222,10 +222,7 @@ namespace Xamarin.Forms
         public Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
         {
             var alert = new Alert { Title = title, Message = message, Buttons = accept == null ? new[] { cancel } : new[] { accept, cancel } };
-            lock (OpenAlerts)
-            {
-                OpenAlerts.Add(alert);
-            }
+            OpenAlerts.Add(alert);
             return alert.Answer.Task;
         }
     }
