@@ -114,6 +114,17 @@ namespace BLEProvision.Tests
         }
 
         [Fact]
+        public void NextOnANetworkAlreadyJoinedOpensTheCloudPageWithoutJoiningAgain()
+        {
+            var gateway = Phone.Load("[{'name':'IG60-1','version':'v1','networks':[{'ssid':'Home','strength':60,'psk':'right-one'}]}]").Single();
+
+            var screens = Phone.Run("wait 1", "select 1", "wait 4.5", "select 1", "type 2 right-one", "tap Next", "wait 2", "back", "tap Next");
+
+            Assert.Single(gateway.Requests, "connectAP");
+            Assert.StartsWith(" Cloud Provisioning\n", screens[9]);
+        }
+
+        [Fact]
         public void AnEapNetworkJoinsWithThePickedMethodIdentityAndPassword()
         {
             Phone.Load("[{'name':'IG60-1','version':'v1','networks':[{'ssid':'Corp','strength':60,"

@@ -168,6 +168,7 @@ namespace BLEProvision.ViewModels
             if (_network.Connected)
             {
                 PageService.PushPage(new CloudProvisioning());
+                return;
             }
 
             if (!Connecting)
