@@ -85,6 +85,17 @@ namespace BLEProvision.Tests
         }
 
         [Fact]
+        public void AConnectionLostWhileConnectingAlertsAndGoesBackToTheFinder()
+        {
+            var gateway = Phone.Load("[{'name':'IG60-1','version':'v1'}]").Single();
+
+            var screens = Phone.Run("wait 1", "select 1", (System.Action)(() => CrossBluetoothLE.Current.Adapter.LoseConnection(gateway)), "wait 1");
+
+            Assert.StartsWith(Finder, screens[3]);
+            Assert.EndsWith("ALERT Error: Device disconnected unexpectedly.  [Dismiss]\n", screens[3]);
+        }
+
+        [Fact]
         public void WifiSelectionListsEachNetworkOnceStrongestFirstAndChecksTheChoice()
         {
             Phone.Load("[{'name':'IG60-1','version':'laird-ig60-1.2.3','networks':[{'ssid':'Weak','strength':10,'psk':'x'},"

@@ -70,6 +70,7 @@ namespace BLEProvision.ViewModels
         protected override void CurrentPageOnAppearing(object sender, EventArgs eventArgs)
         {
             MessagingCenter.Subscribe<DeviceEventArgs>(this, "Ble Device Connected", HandleDeviceConnected);
+            MessagingCenter.Subscribe<DeviceErrorEventArgs>(this, "Ble Device Disconnected", HandleDeviceDisconnected);
             MessagingCenter.Subscribe<BleScanArgs>(this, "Connection Timed Out", HandlerConnectionTimedOut);
             MessagingCenter.Subscribe<CharacteristicUpdatedEventArgs>(this, "CharacteristicChanged", HandlerCharacteristicChanged);
 
@@ -83,6 +84,7 @@ namespace BLEProvision.ViewModels
         protected override void CurrentPageOnDisappearing(object sender, EventArgs eventArgs)
         {
             MessagingCenter.Unsubscribe<DeviceEventArgs>(this, "Ble Device Connected");
+            MessagingCenter.Unsubscribe<DeviceErrorEventArgs>(this, "Ble Device Disconnected");
             MessagingCenter.Unsubscribe<BleScanArgs>(this, "Connection Timed Out");
             MessagingCenter.Unsubscribe<CharacteristicUpdatedEventArgs>(this, "CharacteristicChanged");
         }
