@@ -93,7 +93,7 @@ namespace BLEProvision.ViewModels
         {
             get
             {
-                return EapType == 4;
+                return EapType == (int)EAPType.EAP;
             }
         }
 
@@ -117,7 +117,7 @@ namespace BLEProvision.ViewModels
         {
             get
             {
-                return _network.Eap && !(EapType == 4);
+                return _network.Eap && !(EapType == (int)EAPType.EAP);
             }
         }
 
@@ -226,7 +226,7 @@ namespace BLEProvision.ViewModels
         {
             try
             {
-                var status = await LeoJHarris.FilePicker.CrossFilePicker.Current.PickFileAsync();
+                await LeoJHarris.FilePicker.CrossFilePicker.Current.PickFileAsync();
             }
             catch(Exception e)
             {
@@ -239,7 +239,7 @@ namespace BLEProvision.ViewModels
         {
             try
             {
-                var status = await LeoJHarris.FilePicker.CrossFilePicker.Current.PickFileAsync();
+                await LeoJHarris.FilePicker.CrossFilePicker.Current.PickFileAsync();
             }
             catch (Exception e)
             {
@@ -252,7 +252,7 @@ namespace BLEProvision.ViewModels
         {
             try
             {
-                var status = await LeoJHarris.FilePicker.CrossFilePicker.Current.PickFileAsync();
+                await LeoJHarris.FilePicker.CrossFilePicker.Current.PickFileAsync();
             }
             catch (Exception e)
             {

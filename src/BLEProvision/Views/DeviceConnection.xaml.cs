@@ -4,8 +4,6 @@ using Xamarin.Forms.Xaml;
 using BLEProvision.ViewModels;
 using Plugin.BLE.Abstractions.EventArgs;
 using Plugin.BLE.Abstractions.Exceptions;
-using Plugin.BLE.Abstractions.Exceptions;
-using Plugin.BLE.Abstractions.Exceptions;
 
 namespace BLEProvision.Views
 {

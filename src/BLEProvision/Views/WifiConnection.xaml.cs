@@ -12,7 +12,7 @@ namespace BLEProvision.Views
         {
             InitializeComponent();
 
-            (((BaseViewModel)BindingContext)).Initialize(this);
+            ((BaseViewModel)BindingContext).Initialize(this);
         }
     }
 }
