@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BLEProvision.Tests
 {
-    public class JobTests
+    public class AppTests
     {
         private const string Finder = " \nSentrius™ IG Connect\nPlug in your Taldavia Sentrius™ IG60 and place it into BLE configuration mode.";
 
