@@ -198,5 +198,21 @@ namespace BLEProvision.Tests
 
             Assert.Equal(new[] { "getDeviceCaps", "getDeviceId", "getAccessPoints", "getDeviceId", "getAccessPoints" }, gateway.Requests);
         }
+
+        [Fact]
+        public void WifiSelectionHearsALostConnectionOnceHoweverOftenItAppeared()
+        {
+            var gateway = Phone.Load("[{'name':'IG60-1','networks':[{'ssid':'Attic','strength':50,'psk':'x'},{'ssid':'Barn','strength':30,'psk':'y'}]}]").Single();
+            var retries = 0;
+
+            Phone.Run("wait 1", "select 1", "wait 4.5", "select 1", "back", "select 2", "back", (System.Action)(() =>
+            {
+                var page = ((NavigationPage)((MasterDetailPage)Application.Current.MainPage).Detail).CurrentPage;
+                ((System.ComponentModel.INotifyPropertyChanged)page.BindingContext).PropertyChanged += (sender, e) => retries += e.PropertyName == "Status" ? 1 : 0;
+                CrossBluetoothLE.Current.Adapter.LoseConnection(gateway);
+            }), "wait 1");
+
+            Assert.Equal(1, retries);
+        }
     }
 }

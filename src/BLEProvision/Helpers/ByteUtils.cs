@@ -30,7 +30,7 @@ namespace BLEProvision.Helpers
                 return "";
             }
 
-            byte[] reversedData = data;
+            byte[] reversedData = (byte[])data.Clone();
             Array.Reverse(reversedData);
 
             StringBuilder builder = new StringBuilder(reversedData.Length * 2);
@@ -98,6 +98,10 @@ namespace BLEProvision.Helpers
             if (data == null || data.Length < 1)
             {
                 return 0;
+            }
+            else if (data.Length == 1)
+            {
+                return (sbyte)data[0];
             }
             else
             {

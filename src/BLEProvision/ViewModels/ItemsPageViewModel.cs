@@ -145,6 +145,7 @@ namespace BLEProvision.ViewModels
                 }
                 catch (Exception ex)
                 {
+                    await Application.Current.MainPage.DisplayAlert("Error", ex.Message, "Dismiss");
                 }
             }
         }

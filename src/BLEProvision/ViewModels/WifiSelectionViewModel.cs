@@ -63,6 +63,7 @@ namespace BLEProvision.ViewModels
         protected override void CurrentPageOnDisappearing(object sender, EventArgs eventArgs)
         {
             MessagingCenter.Unsubscribe<DeviceEventArgs>(this, "Ble Device Connected");
+            MessagingCenter.Unsubscribe<DeviceErrorEventArgs>(this, "Ble Device Disconnected");
             MessagingCenter.Unsubscribe<BleScanArgs>(this, "Connection Timed Out");
 
             MessagingCenter.Unsubscribe<CharacteristicUpdatedEventArgs>(this, "CharacteristicChanged");
